@@ -494,17 +494,16 @@ namespace SqlWeb.Data
             int i = 0;
             foreach (SqlMeta meta in _result.meta) {
                 DataRow row = table.NewRow();
-                // The flag tests below are copied straight from the column metadata flags.
-                row["AllowDBNull"] = meta.flags.HasFlag(SqlMetaFlags.not_null);
+                // The flag tests below are read from the column metadata flags.
+                row["AllowDBNull"] = !meta.flags.HasFlag(SqlMetaFlags.not_null);
                 row["ColumnName"] = meta.name;
-                row["ColumnOrdinal"] = i;
+                row["ColumnOrdinal"] = i++;
                 row["ColumnSize"] = meta.len;
                 row["DataTypeName"] = meta.native_type;
                 row["IsIdentity"] = meta.flags.HasFlag(SqlMetaFlags.primary_key);
                 row["IsUnique"] = meta.flags.HasFlag(SqlMetaFlags.unique_key);
-                // HasFlag on a combined mask is true only when all three key bits are set, not
-                // when any one of them is.
-                row["IsKey"] = meta.flags.HasFlag(SqlMetaFlags.primary_key | SqlMetaFlags.unique_key | SqlMetaFlags.multiple_key);
+                // Any one of the three key bits makes the column a key.
+                row["IsKey"] = (meta.flags & (SqlMetaFlags.primary_key | SqlMetaFlags.unique_key | SqlMetaFlags.multiple_key)) != 0;
                 row["Precision"] = meta.precision;
                 table.Rows.Add(row);
             }
