@@ -75,7 +75,7 @@ namespace WeatherPrep
         private string GetConfigFile(Assembly lib)
         {
             System.Diagnostics.FileVersionInfo version = System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(Configuration).Assembly.Location);
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "i-Tree", "WeatherPrep");
+            string folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "i-Tree", "WeatherPrep");
             // The NHibernate file version is part of the name, so upgrading NHibernate reads a
             // different cache file instead of deserializing an incompatible one.
             string file = lib.GetName().Name + "." + version.FileVersion + ".cfg";
