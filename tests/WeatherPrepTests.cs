@@ -80,7 +80,7 @@ namespace Tests
         [Fact]
         public void MeteoRowsFollowLocalTimeAndStationRules()
         {
-            ExampleRun.Value.ToString();
+            Assert.NotNull(ExampleRun.Value);
             // 05 UTC on 1 January is midnight local; 04 UTC fell in 2019 and was left out, as was 2021.
             string[] first = Row("Meteo.csv", "2020-01-01,0,");
             Assert.Equal(new[] { "-3.3", "-7.8" }, first.Skip(2).Take(2));
