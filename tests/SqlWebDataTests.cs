@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Net;
 using Newtonsoft.Json;
 using SqlWeb.Data;
@@ -60,6 +61,12 @@ namespace Tests
             Assert.Equal("mysql", Command(connection, "SELECT DATABASE()").ExecuteScalar());
             connection.Close();
             Assert.Equal(ConnectionState.Closed, connection.State);
+
+            // Without a Database key the command is sent with no database.
+            using (var bare = new SqlWebConnection("Data Source=http://127.0.0.1:8088/")) {
+                bare.Open();
+                Assert.Equal(DBNull.Value, Command(bare, "SELECT DATABASE()").ExecuteScalar());
+            }
         }
 
         [Fact]
@@ -102,12 +109,21 @@ namespace Tests
 
                 var values = new object[20];
                 Assert.Equal(9, reader.GetValues(values));
-                Assert.Equal(7L, values[0]);
+                Assert.Equal(new object[] { 7, new DateTime(2021, 3, 4, 5, 6, 7) }, new[] { values[0], values[5] });
 
                 Assert.True(reader.Read());
                 Assert.True(reader.IsDBNull(1));
                 Assert.False(reader.Read());
             }
+
+            // DataTable.Load takes each column's field type, DATE and TIME included.
+            var table = new DataTable();
+            using (var connection = Open())
+            using (DbDataReader reader = Command(connection, "SELECT Id, CAST(Stamp AS DATE) AS Day, CAST(Stamp AS TIME) AS Clock, Note " +
+                "FROM reading WHERE Id = 7").ExecuteReader())
+                table.Load(reader);
+            Assert.Equal(new object[] { 7, "2021-03-04", "05:06:07", "42" },
+                new[] { table.Rows[0][0], table.Rows[0][1], table.Rows[0][2], System.Text.Encoding.UTF8.GetString((byte[])table.Rows[0][3]) });
         }
 
         [Fact]
@@ -162,6 +178,19 @@ namespace Tests
                 Assert.Equal(1.25f, reader.GetFloat(5));
                 Assert.Equal(1234.5678m, reader.GetDecimal(6));
                 Assert.True(reader.IsDBNull(7));
+            }
+
+            // A negative number keeps its ASCII minus under a culture that writes another sign.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try {
+                var minus = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+                minus.NumberFormat.NegativeSign = "\u2212";
+                CultureInfo.CurrentCulture = minus;
+                using (var connection = Open())
+                    Assert.Equal(-5L, Command(connection, "SELECT ?", -5).ExecuteScalar());
+            }
+            finally {
+                CultureInfo.CurrentCulture = culture;
             }
         }
 
@@ -285,6 +314,15 @@ namespace Tests
             parameters[1].ParameterName = "c";
             Assert.Equal(-1, parameters.IndexOf("b"));
             Assert.Equal(1, parameters.IndexOf("@c"));
+
+            // After a replacement by index, the new parameter is renamed in place and the old one no longer touches the index.
+            DbParameter replaced = parameters[0];
+            parameters[0] = new SqlWebParameter("d", 4);
+            parameters[0].ParameterName = "e";
+            Assert.Equal(0, parameters.IndexOf("e"));
+            replaced.ParameterName = "f";
+            parameters.Add(new SqlWebParameter("f", 6));
+            Assert.Equal(3, parameters.IndexOf("f"));
         }
     }
 }

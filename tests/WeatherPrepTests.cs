@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using LocationSpecies.Domain;
 using NHibernate;
 using WeatherPrep;
@@ -127,6 +128,12 @@ namespace Tests
         [Fact]
         public void LocationDatabaseJobs()
         {
+            // Sessions opened together on first use all wait for the one session factory.
+            SessionHelper.GetInstance().Dispose();
+            var opening = new[] { Task.Run(() => SessionHelper.OpenSession()), Task.Run(() => SessionHelper.OpenSession()) };
+            foreach (var open in opening)
+                open.Result.Dispose();
+
             using (ISession session = SessionHelper.OpenSession()) {
                 Assert.True(session.IsOpen);
 

@@ -88,11 +88,14 @@ namespace SqlWeb.Data
             return "null";
 
          // Dispatch is by the runtime type's short name, so any type not listed falls through to
-         // ToString() with the current culture.
+         // ToString() with the invariant culture.
          switch (oValue.GetType().Name)
          {
             case "String":
                return "\"" + EscapeString(((string)oValue)) + "\"";
+
+            case "Char":
+               return "\"" + EscapeString(oValue.ToString()) + "\"";
 
             case "Boolean":
                // Booleans are sent as the words yes and no, never as 1 or 0.
@@ -139,8 +142,8 @@ namespace SqlWeb.Data
 
             default:
                // Byte, Int16, SByte, Int32, Int64, UInt16, UInt32, UInt64,
-               // Char, Object
-               return oValue.ToString();
+               // Object
+               return Convert.ToString(oValue, CultureInfo.InvariantCulture);
          }
       }
 

@@ -82,7 +82,10 @@ namespace SqlWeb.Data
       {
          get
          {
-            return Convert.ToString(this._builder["Database"]);
+            object database;
+            // A connection string without a Database key sends an empty database name.
+            this._builder.TryGetValue("Database", out database);
+            return Convert.ToString(database);
          }
       }
 

@@ -334,9 +334,12 @@ namespace SqlWeb.Data
                 case "DECIMAL":
                     return typeof(decimal);
                 default:
-                    // Any native type not listed throws, so schema-driven callers fail on a new
-                    // server type until a case is added.
-                    throw new SqlWebException(string.Format("Unknown type: {0}", meta.native_type), 0);
+                    // Every other native type is read as a string, or as bytes when flagged binary,
+                    // the same as DataConverter.UnescapeValue.
+                    if (meta.flags.HasFlag(SqlMetaFlags.binary)) {
+                        return typeof(byte[]);
+                    }
+                    return typeof(string);
             }
         }
 
@@ -535,16 +538,15 @@ namespace SqlWeb.Data
         }
 
         /// <summary>
-        /// Copies raw row values without the unescaping done by the indexer, so results can differ
-        /// from GetValue. Returns the number of values copied, limited by the shorter of array and
-        /// column count.
+        /// Copies row values unescaped the same way as GetValue. Returns the number of values
+        /// copied, limited by the shorter of array and column count.
         /// </summary>
         public override int GetValues(object[] values)
         {
             int loops = Math.Min(values.Length, _result.meta.Count);
 
             for (int i = 0; i < loops; i++) {
-                values[i] = CurrentRow[i];
+                values[i] = getValue(i);
             }
 
             return loops;

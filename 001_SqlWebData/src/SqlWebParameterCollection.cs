@@ -145,7 +145,12 @@ namespace SqlWeb.Data
 
             // The index is taken before the removal, so later entries can be shifted down by one.
             int index = this.IndexOf(test);
+            // A parameter that is not in the collection leaves it unchanged.
+            if (index < 0) {
+                return;
+            }
             _items.Remove(test);
+            test.Collection = null;
 
             string paramName = TrimmedParameterName(test.ParameterName);
             _ciIndexHash.Remove(paramName);
@@ -185,11 +190,17 @@ namespace SqlWeb.Data
             string oldName = TrimmedParameterName(oldValue.ParameterName);
             string newName = TrimmedParameterName(test.ParameterName);
 
+            // A new name already used by another parameter is refused before anything changes.
+            int existing = IndexOf(newName);
+            if (existing >= 0 && existing != index) {
+                throw new ArgumentException("Parameter with name provided has already been defined.", test.ParameterName);
+            }
+
             _ciIndexHash.Remove(oldName);
             _items[index] = test;
-            // Add throws if the new name is already used by another parameter, after the list slot
-            // has already been replaced.
             _ciIndexHash.Add(newName, index);
+            oldValue.Collection = null;
+            test.Collection = this;
         }
 
         public override object SyncRoot
@@ -281,12 +292,16 @@ namespace SqlWeb.Data
         }
 
         /// <summary>
-        /// Moves the index entry from the old name to the new one. Add throws if the new name
-        /// clashes with another parameter in the collection.
+        /// Moves the index entry from the old name to the new one. A new name that clashes with
+        /// another parameter in the collection throws before the index changes.
         /// </summary>
         internal void ParameterNameChanged(SqlWebParameter p, string oldName, string newName)
         {
             int value = this.IndexOf(oldName);
+            int existing = this.IndexOf(newName);
+            if (existing >= 0 && existing != value) {
+                throw new ArgumentException("Parameter with name provided has already been defined.", newName);
+            }
             _ciIndexHash.Remove(TrimmedParameterName(oldName));
             _ciIndexHash.Add(TrimmedParameterName(newName), value);
         }

@@ -127,8 +127,8 @@ namespace WeatherPrep
                     location = !(relation is null) ? relation.Parent : null;
                     timezone = location?.TimeZone;
                 }
-                // If no location in the chain has a time zone, timezone is null here and this
-                // access throws.
+                if (timezone is null)
+                    throw new Exception("No time zone is set for the location or its parents.");
                 GMTOffset = timezone.Offset;
                 transaction.Commit();
             }

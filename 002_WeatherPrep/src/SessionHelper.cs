@@ -18,6 +18,7 @@ namespace WeatherPrep
     public class SessionHelper : IDisposable
     {
         private static SessionHelper _instance;
+        private static readonly object _instanceLock = new object();
         private ISessionFactory _sf;
         private bool _disposed;
 
@@ -31,11 +32,16 @@ namespace WeatherPrep
         {
             if (_instance == null)
             {
-                // Only the thread whose new helper is stored builds the session factory; helpers
-                // created by losing threads are discarded.
-                if (Interlocked.CompareExchange(ref _instance, new SessionHelper(), null) == null)
+                // One thread builds the session factory while the others wait on the lock, and the
+                // helper is stored only once its factory is built.
+                lock (_instanceLock)
                 {
-                    _instance.CreateSessionFactory();
+                    if (_instance == null)
+                    {
+                        SessionHelper helper = new SessionHelper();
+                        helper.CreateSessionFactory();
+                        _instance = helper;
+                    }
                 }
             }
             return _instance;
@@ -138,8 +144,8 @@ namespace WeatherPrep
             Version dbVer = GetDatabaseVersion(config);
             Version asbVer = GetAssemblyProductVersion(assembly);
             // Only the major part must match: database 3.2 with library 3.5 passes, database 4.0
-            // with library 3.5 throws.
-            if (dbVer.Major != asbVer.Major)
+            // with library 3.5 throws, and so does a database without a version.
+            if (dbVer == null || dbVer.Major != asbVer.Major)
                 throw new Exception("i-Tree Data version is incompatible with domain version.");
         }
 
