@@ -321,8 +321,10 @@ namespace SqlWeb.Data
                     return typeof(byte[]);
                 case "STRING":
                 case "VAR_STRING":
+                default:
                     // Text columns flagged binary are reported as byte[], matching how such values
-                    // come back as raw bytes.
+                    // come back as raw bytes. Every other native type, such as DATE or TIME, is read
+                    // the same way as text, as DataConverter.UnescapeValue does.
                     if (meta.flags.HasFlag(SqlMetaFlags.binary)) {
                         return typeof(byte[]);
                     }
@@ -333,13 +335,6 @@ namespace SqlWeb.Data
                 case "NUMERIC":
                 case "DECIMAL":
                     return typeof(decimal);
-                default:
-                    // Every other native type is read as a string, or as bytes when flagged binary,
-                    // the same as DataConverter.UnescapeValue.
-                    if (meta.flags.HasFlag(SqlMetaFlags.binary)) {
-                        return typeof(byte[]);
-                    }
-                    return typeof(string);
             }
         }
 

@@ -191,7 +191,7 @@ namespace SqlWeb.Data
             string newName = TrimmedParameterName(test.ParameterName);
 
             // A new name already used by another parameter is refused before anything changes.
-            int existing = IndexOf(newName);
+            int existing = IndexOf(test.ParameterName);
             if (existing >= 0 && existing != index) {
                 throw new ArgumentException("Parameter with name provided has already been defined.", test.ParameterName);
             }
