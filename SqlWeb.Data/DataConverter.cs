@@ -92,14 +92,14 @@ namespace SqlWeb.Data
          switch (oValue.GetType().Name)
          {
             case "String":
-               return "\"" + EscapeString(((string)oValue)) + "\"";
+               return "\"" + EscapeString((string)oValue) + "\"";
 
             case "Char":
                return "\"" + EscapeString(oValue.ToString()) + "\"";
 
             case "Boolean":
                // Booleans are sent as the words yes and no, never as 1 or 0.
-               if (((bool)oValue).Equals(true))
+               if ((bool)oValue)
                   return "yes";
                return "no";
 
@@ -160,7 +160,7 @@ namespace SqlWeb.Data
 
          foreach (var cs in s)
          {
-            if ((int)cs > 31 && (int)cs < 127 &&
+            if (cs > 31 && cs < 127 &&
                 cs != '?' && cs != '\\' &&
                 cs != '\'' && cs != '\"')
             {

@@ -41,10 +41,9 @@ namespace SqlWeb.Data
                 ++i;
             }
 
-            // The cast throws InvalidCastException if the data collection's enumerator is not an
-            // IEnumerator<object[]>. The enumerator starts before the first row, so Read must be
-            // called before any value is read.
-            _rows = (IEnumerator<object[]>) result.data.GetEnumerator();
+            // The enumerator starts before the first row, so Read must be called before any value
+            // is read.
+            _rows = result.data.GetEnumerator();
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace WeatherPrep
                 var query = NHibernate_Session.QueryOver<Location>();
 				// Parks and reservations are dropped only when the nation text matches exactly;
 				// for other nations they can still match.
-				bool is_it_USA = nation == "United States of America" ? true : false;
+				bool is_it_USA = nation == "United States of America";
                 if (is_it_USA)
                     query = query.Where(loc => !loc.Type.IsIn(excludedTypes));
                 for (int i = 0; i < names.Length; i++)
