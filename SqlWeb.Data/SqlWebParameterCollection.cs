@@ -191,10 +191,7 @@ namespace SqlWeb.Data
             string newName = TrimmedParameterName(test.ParameterName);
 
             // A new name already used by another parameter is refused before anything changes.
-            int existing = IndexOf(test.ParameterName);
-            if (existing >= 0 && existing != index) {
-                throw new ArgumentException("Parameter with name provided has already been defined.", test.ParameterName);
-            }
+            CheckNameFree(test.ParameterName, index);
 
             _ciIndexHash.Remove(oldName);
             _items[index] = test;
@@ -222,9 +219,7 @@ namespace SqlWeb.Data
 
             // Duplicate names are rejected even if they differ only in case or prefix, because
             // lookup ignores both.
-            if (IndexOf(value.ParameterName) >= 0) {
-                throw new ArgumentException("Parameter with name provided has already been defined.", value.ParameterName);
-            }
+            CheckNameFree(value.ParameterName, -1);
 
             if (index == -1) {
                 _items.Add(value);
@@ -268,6 +263,17 @@ namespace SqlWeb.Data
             }
         }
 
+        /// <summary>
+        /// Throws when the name is already used by a parameter other than the one at index.
+        /// </summary>
+        void CheckNameFree(string parameterName, int index)
+        {
+            int existing = IndexOf(parameterName);
+            if (existing >= 0 && existing != index) {
+                throw new ArgumentException("Parameter with name provided has already been defined.", parameterName);
+            }
+        }
+
         string TrimmedParameterName(string name)
         {
             if (!string.IsNullOrEmpty(name)) {
@@ -298,10 +304,7 @@ namespace SqlWeb.Data
         internal void ParameterNameChanged(SqlWebParameter p, string oldName, string newName)
         {
             int value = this.IndexOf(oldName);
-            int existing = this.IndexOf(newName);
-            if (existing >= 0 && existing != value) {
-                throw new ArgumentException("Parameter with name provided has already been defined.", newName);
-            }
+            CheckNameFree(newName, value);
             _ciIndexHash.Remove(TrimmedParameterName(oldName));
             _ciIndexHash.Add(TrimmedParameterName(newName), value);
         }
